@@ -54,10 +54,10 @@ namespace SODA_PLUS_CHARTING_SHELL
             try
             {
                 // This differs from ShowDependencyChart only in passing the configuration, SQL
-                // text, environment and ChartMode.AIMapped. The method is not on IChartingShell,
+                // text, environment and ChartMode.DependencyAI. The method is not on IChartingShell,
                 // so callers need the concrete class.
                 var chartWindow = new ChartWindow(objectName, objectType, dependencyData, _owner,
-                    config, sqlCode, environment, ChartMode.AIMapped);
+                    config, sqlCode, environment, ChartMode.DependencyAI);
                 chartWindow.Show();
             }
             catch (Exception ex)
