@@ -7,7 +7,7 @@ using System.Text;
 using System.Text.Json;
 using System.Text.RegularExpressions;
 
-namespace FunctionsApiStub;
+namespace FunctionsApi;
 
 /// <summary>
 /// Small HTTP service on 127.0.0.1. Start it, point the backend client at <see cref="BaseUrl"/>
@@ -206,8 +206,6 @@ public sealed class FunctionsApiStub : IDisposable
                 return (401, Error("USER_NOT_FOUND", "Unknown user."));
             if (string.IsNullOrEmpty(token) || token != user.SessionToken)
                 return (401, Error("SESSION_INVALID", "Session token is not current; please log in again."));
-            if (user.UsageThisMonth >= MonthlyLimit)
-                return (429, Error("MONTHLY_LIMIT_REACHED", "Monthly token limit reached."));
             int tokens = Math.Max(1, (prompt.Length + code.Length + analysis.Length) / 4);
             user.UsageThisMonth += tokens;
             var usageTracking = new { tokensUsed = tokens, remainingThisMonth = Math.Max(0, MonthlyLimit - user.UsageThisMonth) };

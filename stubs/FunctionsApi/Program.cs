@@ -15,7 +15,7 @@ for (int i = 0; i < args.Length; i++)
     }
 }
 
-using var stub = new FunctionsApiStub.FunctionsApiStub { KeyPoolSize = keys, Log = Console.WriteLine };
+using var stub = new FunctionsApi.FunctionsApiStub { KeyPoolSize = keys, Log = Console.WriteLine };
 stub.Start(port);
 Console.WriteLine($"FunctionsApi stand-in listening on {stub.RootUrl} (key pool {keys}).");
 Console.WriteLine($"  AzureFunctions:BaseUrl = {stub.BaseUrl}   chat endpoint = {stub.ChatEndpoint}");
