@@ -62,7 +62,7 @@ namespace SODA_PLUS_AI_REVIEW.Services
             try
             {
                 // Parse numbered suggestions
-                var suggestionPattern = @"(?:^|\n)\s*(\d+)\.?\s+(.+?)(?=\n\s*\d+\.|\n\s*$|$)";
+                var suggestionPattern = @"(?:^|\n)\s*(\d+)\.?\s+(.+?)(?=\n\s*\d+\.|\n\s*$|\z)";
                 var matches = Regex.Matches(aiResponse, suggestionPattern, RegexOptions.Multiline | RegexOptions.Singleline);
 
                 foreach (Match match in matches)
@@ -78,7 +78,7 @@ namespace SODA_PLUS_AI_REVIEW.Services
                 // If no structured suggestions found, try bullet points
                 if (suggestions.Count == 0)
                 {
-                    var bulletPattern = @"(?:^|\n)\s*[-*•]\s+(.+?)(?=\n\s*[-*•]|\n\s*$|$)";
+                    var bulletPattern = @"(?:^|\n)\s*[-*•]\s+(.+?)(?=\n\s*[-*•]|\n\s*$|\z)";
                     var bulletMatches = Regex.Matches(aiResponse, bulletPattern, RegexOptions.Multiline | RegexOptions.Singleline);
 
                     int counter = 1;
@@ -115,7 +115,7 @@ namespace SODA_PLUS_AI_REVIEW.Services
             var sections = new List<ImprovementGroup>();
 
             // Pattern to match numbered sections with optional subsections
-            var sectionPattern = @"#{1,3}\s*(\d+)\.?\s*(.+?)(?=#{1,3}\s*\d+\.|$)";
+            var sectionPattern = @"#{1,3}\s*(\d+)\.?\s*(.+?)(?=#{1,3}\s*\d+\.|\z)";
             var matches = Regex.Matches(response, sectionPattern, RegexOptions.Multiline | RegexOptions.Singleline);
 
             foreach (Match match in matches)
@@ -473,7 +473,7 @@ namespace SODA_PLUS_AI_REVIEW.Services
                 }
 
                 // Parse Areas for Improvement section
-                var improvementsPattern = @"###?\s*Areas for Improvement\s*\n(.*?)(?=###|$)";
+                var improvementsPattern = @"###?\s*Areas for Improvement\s*\n(.*?)(?=\n###(?!#)|$)";
                 var improvementsMatch = Regex.Match(aiResponse, improvementsPattern, RegexOptions.IgnoreCase | RegexOptions.Singleline);
 
                 if (improvementsMatch.Success)
