@@ -203,7 +203,7 @@ namespace SODA_PLUS_MAIN.Views
                     email: email,
                     displayName: displayName,
                     company: string.IsNullOrWhiteSpace(company) ? null : company,
-                    baseServerUrl: "SANDBOX" // Default server
+                    environment: "SANDBOX" // Default server
                 );
 
                 SetBusy(false);
