@@ -1,0 +1,104 @@
+using FunctionsApi;
+using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.DependencyInjection;
+using SODA_PLUS_AI_REVIEW.Models;
+using SODA_PLUS_AI_REVIEW.Services;
+using SODA_PLUS_DEPENDENCIES.Models;
+using SODA_PLUS_DEPENDENCIES.Services;
+using SODA_PLUS_MAIN.Services;
+using ChartApi = SODA_PLUS_CHARTING.Services.ApiService;
+using KeyProvider = SODA_PLUS_CHARTING.Services.GrokKeyProvider;
+
+namespace SODA_PLUS.Tests;
+
+[Collection("UserSession")]
+public class AIJobsTests(FunctionsApiFixture api) : IClassFixture<FunctionsApiFixture>
+{
+    // Registered as the program registers the AI review services.
+    private static ServiceProvider Services(bool disableGrok = false)
+    {
+        var config = new ConfigurationBuilder()
+            .AddInMemoryCollection([KeyValuePair.Create("DisableGrok", (string?)disableGrok.ToString())])
+            .Build();
+        var services = new ServiceCollection();
+        services.AddSingleton<IConfiguration>(config);
+        services.AddSingleton<IAIConfigurationService, AIConfigurationService>();
+        services.AddSingleton<IAIPromptService, AIPromptService>();
+        services.AddSingleton<IAIResponseParser, AIResponseParser>();
+        services.AddSingleton<IAISessionService, AISessionService>();
+        services.AddHttpClient<IGrokAPIService, GrokAPIService>();
+        return services.BuildServiceProvider();
+    }
+
+    private static Task<AIResponse> AnalyzeAsync(ServiceProvider services, string code) =>
+        services.GetRequiredService<IAISessionService>().AnalyzeObjectAsync(new AIRequest
+        {
+            ObjectName = "dbo.usp_Load", ObjectType = "Procedure", Code = code, PromptType = AIPromptType.BestPractices,
+        });
+
+    [Fact]
+    public async Task AnalysisComesBackAsOneSuggestionPerStatement()
+    {
+        await api.SignInAsync();
+        using var services = Services();
+
+        var response = await AnalyzeAsync(services, "CREATE PROCEDURE dbo.usp_Load AS\nSELECT * FROM dbo.Orders\n  UPDATE dbo.Orders SET Done = 1");
+
+        Assert.True(response.IsSuccess);
+        var groups = new ImprovementParserService().ParseImprovementsStructured(response.Content);
+        Assert.Equal(["Summary", "Statements"], groups.Select(g => g.Title));
+        Assert.Equal("Found 2 SQL statements.", groups[0].Intro);
+        Assert.Equal(["Review statement \"SELECT * FROM dbo.Orders\"", "Review statement \"UPDATE dbo.Orders SET Done = 1\""],
+            groups[1].Suggestions.Select(s => s.Description));
+        Assert.All(groups[1].Suggestions, s => Assert.Equal(("Medium", "Low", "Statements"), (s.Priority, s.Effort, s.Category)));
+    }
+
+    [Fact]
+    public async Task DisabledOrLoggedOutAnalysisGivesItsText()
+    {
+        await api.SignInAsync();
+        using (var disabled = Services(disableGrok: true))
+            Assert.Equal("Grok AI is disabled in configuration.", (await AnalyzeAsync(disabled, "SELECT 1")).Content);
+
+        UserSessionService.DeleteSession();
+        UserSessionManager.RefreshSession();
+        using var services = Services();
+        Assert.Equal("Grok AI is not properly configured. Please check your API key and endpoint settings.",
+            (await AnalyzeAsync(services, "SELECT 1")).Content);
+    }
+
+    [Fact]
+    public async Task FollowUpPromptIsAnsweredAndKeptInTheConversation()
+    {
+        await api.SignInAsync();
+        using var services = Services();
+        var sessions = services.GetRequiredService<IAISessionService>();
+        var conversation = await sessions.CreateSessionAsync(new ObjectInfo { FullName = "dbo.usp_Load" }, "Server=.;");
+        const string prompt = "And this one?\nDELETE FROM dbo.Orders";
+
+        var response = await sessions.SendPromptAsync(conversation.SessionId, prompt);
+
+        Assert.Contains("Review statement \"DELETE FROM dbo.Orders\"", response.Content);
+        Assert.Equal([("user", prompt), ("assistant", response.Content)], conversation.Messages.Select(m => (m.Role, m.Content)));
+    }
+
+    [Fact]
+    public async Task ChartCallAnswersWithTheSessionsSettings()
+    {
+        await api.SignInAsync();
+        var config = new ConfigurationBuilder().Build();
+
+        var answer = await ChartApi.SendMessageAsync((await KeyProvider.GetAsync(config, "DEV"))!, KeyProvider.GetApiEndpoint(config),
+            [("user", "MERGE dbo.Orders")], KeyProvider.GetModel(config), KeyProvider.GetTemperature(config));
+
+        Assert.Contains("Review statement \"MERGE dbo.Orders\"", answer);
+    }
+
+    [Fact]
+    public async Task ChartCallWithAWrongKeyIsWrapped()
+    {
+        var error = await Assert.ThrowsAsync<Exception>(() => ChartApi.SendMessageAsync(
+            "wrong-key", api.Stub.ChatEndpoint, [("user", "SELECT 1")], FunctionsApiStub.ModelName, FunctionsApiStub.Temperature));
+        Assert.StartsWith("Error calling AI API", error.Message);
+    }
+}
