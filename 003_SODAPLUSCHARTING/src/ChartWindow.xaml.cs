@@ -38,19 +38,24 @@ public partial class ChartWindow : Window
         try
         {
             string? apiKey = await GrokKeyProvider.GetAsync(config, environment);
+            if (apiKey == null)
+            {
+                // GrokKeyProvider has already told the user that the application will close.
+                Application.Current.Shutdown();
+                return;
+            }
+
             string endpoint, model;
             double temperature;
             try
             {
-                if (apiKey == null)
-                    throw new InvalidOperationException();
                 endpoint = GrokKeyProvider.GetApiEndpoint(config);
                 model = GrokKeyProvider.GetModel(config);
                 temperature = GrokKeyProvider.GetTemperature(config);
             }
             catch (InvalidOperationException)
             {
-                // GrokKeyProvider has already told the user that the application will close.
+                // The getter has already told the user that the application will close.
                 Application.Current.Shutdown();
                 return;
             }

@@ -11,12 +11,17 @@ public class UserSessionManagerTests
 {
     // Written as the main program's UserSessionService writes it: its JSON names, DPAPI CurrentUser
     // with its entropy.
-    private static void WriteSession(object session)
+    private static void SaveFile(object session)
     {
         Directory.CreateDirectory(Path.GetDirectoryName(TestEnvironment.SessionFile)!);
         var json = JsonSerializer.Serialize(session);
         File.WriteAllBytes(TestEnvironment.SessionFile, ProtectedData.Protect(Encoding.UTF8.GetBytes(json),
             Encoding.UTF8.GetBytes("SODA_PLUS_v2025"), DataProtectionScope.CurrentUser));
+    }
+
+    private static void WriteSession(object session)
+    {
+        SaveFile(session);
         UserSessionManager.RefreshSession();
     }
 
@@ -45,9 +50,7 @@ public class UserSessionManagerTests
         WriteSession(new { ApiKey = "old-key", SessionToken = "old-token" });
         Assert.Equal("old-key", UserSessionManager.GetApiKey());
 
-        var json = JsonSerializer.Serialize(new { ApiKey = "new-key", SessionToken = "new-token" });
-        File.WriteAllBytes(TestEnvironment.SessionFile, ProtectedData.Protect(Encoding.UTF8.GetBytes(json),
-            Encoding.UTF8.GetBytes("SODA_PLUS_v2025"), DataProtectionScope.CurrentUser));
+        SaveFile(new { ApiKey = "new-key", SessionToken = "new-token" });
         Assert.Equal("old-key", UserSessionManager.GetApiKey());
         UserSessionManager.RefreshSession();
         Assert.Equal("new-key", UserSessionManager.GetApiKey());
