@@ -1,6 +1,6 @@
 // Stand-in for the AvalonEdit editor (the registry does not serve the package): a plain editor
-// that shows its text, read-only when asked, and keeps the highlighting it is given. It colours
-// nothing. Only the members that this program uses are here.
+// that shows its text, read-only when asked, selects and scrolls to a range, and keeps the
+// highlighting it is given. It colours nothing. Only the members that this program uses are here.
 using System.Collections.ObjectModel;
 using System.Windows;
 using System.Windows.Controls;
@@ -39,6 +39,11 @@ namespace ICSharpCode.AvalonEdit
         public Brush? LineNumbersForeground { get; set; }
 
         public IHighlightingDefinition? SyntaxHighlighting { get; set; }
+
+        public void Select(int start, int length) => TextArea.TextView.Box.Select(start, length);
+
+        /// <summary>Brings the 1-based line into view.</summary>
+        public void ScrollToLine(int line) => TextArea.TextView.Box.ScrollToLine(line - 1);
     }
 
     public class TextArea : DockPanel

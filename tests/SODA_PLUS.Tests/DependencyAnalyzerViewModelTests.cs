@@ -58,6 +58,9 @@ public class DependencyAnalyzerViewModelTests(SqlServerFixture server) : IClassF
         var shallow = await LoadAsync("dbo.usp_ProcessOrders", maxDepth: 1);
         Assert.Equal(4, shallow.DownstreamDependencies.Count);
         Assert.All(shallow.DownstreamDependencies, n => Assert.Empty(n.Children));
+        await shallow.GenerateCallOrderAsync();
+        await shallow.LoadDependenciesAsync(maxDepth: 2);
+        Assert.Empty(shallow.OrderedDependencies);
 
         var cycle = await LoadAsync("dbo.usp_PingA", maxDepth: 5);
         var pingB = Assert.Single(cycle.DownstreamDependencies);

@@ -710,6 +710,13 @@ Completed: {DateTime.Now:yyyy-MM-dd HH:mm:ss}
                     StatusText.Text = status;
                 };
 
+                // Close returns the Refactor tab to its placeholder
+                _refactorControl.CloseRequested += (s, e) =>
+                {
+                    RefactorContentPresenter.Content = null;
+                    RefactorPlaceholder.Visibility = Visibility.Visible;
+                };
+
                 // Set the refactor control in the Refactor tab's ContentPresenter
                 RefactorContentPresenter.Content = _refactorControl;
 

@@ -28,6 +28,7 @@ namespace SODA_PLUS_AI_REVIEW.Controls
         private readonly string _originalCode;
         private string _refactoredCode;
         private string _lastDiffFull;
+        private string _lastDiffChanges;
         private bool _showOnlyChanges;
         private RefactorStage _stage = RefactorStage.Idle;
 
@@ -229,9 +230,8 @@ Constraints:
             changesOnly.AppendLine((string.IsNullOrEmpty(original) ? updated : updated.Replace(original, "")).Trim());
 
             _lastDiffFull = fullDiff.ToString();
-            // Only this first display depends on the toggle; later toggles rebuild the view from
-            // _lastDiffFull.
-            PreviewTextBox.Text = _showOnlyChanges ? changesOnly.ToString() : _lastDiffFull;
+            _lastDiffChanges = changesOnly.ToString();
+            PreviewTextBox.Text = _showOnlyChanges ? _lastDiffChanges : _lastDiffFull;
         }
 
         private void ToggleShowChanges_Click(object sender, RoutedEventArgs e)
@@ -241,18 +241,7 @@ Constraints:
             
             if (!string.IsNullOrEmpty(_lastDiffFull))
             {
-                if (_showOnlyChanges)
-                {
-                    // Lines starting "+ ", "- " or "~ " are kept. Splitting on '\n' leaves a
-                    // trailing '\r' on each line, which does not affect the prefix test.
-                    var diffLines = _lastDiffFull.Split('\n');
-                    var changedLines = diffLines.Where(l => l.StartsWith("+ ") || l.StartsWith("- ") || l.StartsWith("~ "));
-                    PreviewTextBox.Text = string.Join(Environment.NewLine, changedLines);
-                }
-                else
-                {
-                    PreviewTextBox.Text = _lastDiffFull;
-                }
+                PreviewTextBox.Text = _showOnlyChanges ? _lastDiffChanges : _lastDiffFull;
             }
         }
 

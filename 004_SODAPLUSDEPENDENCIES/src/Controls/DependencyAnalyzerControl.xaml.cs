@@ -4,6 +4,7 @@ using System.Linq;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Data;
 using System.Windows.Media;
 using System.Windows.Threading;
 using SODA_PLUS_DEPENDENCIES.Models;
@@ -85,7 +86,8 @@ namespace SODA_PLUS_DEPENDENCIES.Controls
         public async Task InitializeAsync(ObjectInfo objectInfo, string connectionString, bool isNavigatingBack = false)
         {
             // The outgoing object is pushed before _currentObject is overwritten below. Back
-            // navigation passes true so the popped object is not pushed again as the next step.
+            // navigation passes true so the popped object is not pushed again as the next step;
+            // Refresh passes true so the reloaded object is not pushed onto itself.
             if (!isNavigatingBack && _currentObject != null)
             {
                 _navigationHistory.Push(_currentObject);
@@ -110,7 +112,9 @@ namespace SODA_PLUS_DEPENDENCIES.Controls
                 // call order list rebind to fresh collections. The earlier view model's data is
                 // not reused.
                 _viewModel = new DependencyAnalyzerViewModel(connectionString, objectInfo);
+                _viewModel.PropertyChanged += ViewModel_PropertyChanged;
                 DataContext = _viewModel;
+                ApplyTreeFilters();
 
                 // Update header information
                 CodeTitle.Text = $"{objectInfo.Type}: {objectInfo.FullName}";
@@ -213,6 +217,7 @@ namespace SODA_PLUS_DEPENDENCIES.Controls
                 _viewModel.Details = errorMessage;
                 _viewModel.CodeSearchText = ""; // Clear search on error
             }
+            CodeEditor.Text = errorMessage;
             
             StatusChanged?.Invoke(this, $"Failed to load definition: {ex.Message}");
         }
@@ -223,8 +228,52 @@ namespace SODA_PLUS_DEPENDENCIES.Controls
         {
             if (_currentObject != null && !string.IsNullOrEmpty(_connectionString))
             {
-                await InitializeAsync(_currentObject, _connectionString);
+                // Reloads the current object without adding it to the navigation history
+                await InitializeAsync(_currentObject, _connectionString, isNavigatingBack: true);
             }
+        }
+
+        private void ViewModel_PropertyChanged(object? sender, System.ComponentModel.PropertyChangedEventArgs e)
+        {
+            if (e.PropertyName != nameof(DependencyAnalyzerViewModel.CodeSearchText)) return;
+
+            // Selects the first occurrence (ignoring case) and scrolls to its line; no text or no match selects nothing
+            var searchText = _viewModel?.CodeSearchText;
+            var offset = string.IsNullOrEmpty(searchText) ? -1 : CodeEditor.Text.IndexOf(searchText, StringComparison.OrdinalIgnoreCase);
+            if (offset < 0)
+            {
+                CodeEditor.Select(0, 0);
+                return;
+            }
+            CodeEditor.Select(offset, searchText!.Length);
+            CodeEditor.ScrollToLine(CodeEditor.Text.Take(offset).Count(c => c == '\n') + 1);
+        }
+
+        private void DependencySearchBox_TextChanged(object sender, TextChangedEventArgs e)
+        {
+            ApplyTreeFilters();
+        }
+
+        // Each tree shows the top-level nodes whose subtree holds a name containing its box's text
+        private void ApplyTreeFilters()
+        {
+            FilterTree(DownstreamTreeView, DownstreamSearchBox.Text);
+            FilterTree(UpstreamTreeView, UpstreamSearchBox.Text);
+        }
+
+        private static void FilterTree(TreeView treeView, string searchText)
+        {
+            if (treeView.ItemsSource == null) return;
+
+            CollectionViewSource.GetDefaultView(treeView.ItemsSource).Filter = string.IsNullOrEmpty(searchText)
+                ? null
+                : item => item is DependencyNode node && SubtreeContains(node, searchText);
+        }
+
+        private static bool SubtreeContains(DependencyNode node, string searchText)
+        {
+            return (node.FullName ?? string.Empty).Contains(searchText, StringComparison.OrdinalIgnoreCase)
+                || node.Children.Any(child => SubtreeContains(child, searchText));
         }
 
         /// <summary>
@@ -252,6 +301,18 @@ namespace SODA_PLUS_DEPENDENCIES.Controls
                         }
                     }
                 }
+            }
+        }
+
+        // Double-click analyzes the node in this tab, so Back, Return to Root and the path apply
+        private async void DependencyTreeView_MouseDoubleClick(object sender, System.Windows.Input.MouseButtonEventArgs e)
+        {
+            if (sender is TreeView treeView
+                && GetTreeViewItemUnderMouse(treeView, e.GetPosition(treeView))?.DataContext is DependencyNode node
+                && ConvertDependencyNodeToObjectInfo(node) is ObjectInfo objectInfo)
+            {
+                e.Handled = true;
+                await AnalyzeDependencyObject(objectInfo);
             }
         }
 
@@ -557,17 +618,13 @@ namespace SODA_PLUS_DEPENDENCIES.Controls
         {
             var pathMenuItem = new MenuItem
             {
-                Header = "🗺 Navigation _Path",
-                IsEnabled = false
+                Header = "🗺 Navigation _Path"
             };
 
             // Build the path from root to current
             var pathItems = new List<ObjectInfo>();
             
-            // Start with root
-            pathItems.Add(_originalRootObject!);
-            
-            // Add history items in reverse order (oldest first)
+            // Add history items in reverse order (oldest first, which is the root)
             pathItems.AddRange(_navigationHistory.Reverse());
             
             // Add current object last

@@ -110,6 +110,7 @@ WHERE d.referenced_id = @objectId";
         RootNodes.Clear();
         DownstreamDependencies.Clear();
         UpstreamDependencies.Clear();
+        OrderedDependencies.Clear();
 
         using var connection = new SqlConnection(_connectionString);
         await connection.OpenAsync();

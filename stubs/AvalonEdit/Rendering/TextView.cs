@@ -26,6 +26,7 @@ namespace ICSharpCode.AvalonEdit.Rendering
         {
             AcceptsReturn = true,
             AcceptsTab = true,
+            IsInactiveSelectionHighlightEnabled = true,
             Background = Brushes.Transparent,
             BorderThickness = new System.Windows.Thickness(0),
             HorizontalScrollBarVisibility = ScrollBarVisibility.Auto,
