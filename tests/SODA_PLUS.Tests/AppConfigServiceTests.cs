@@ -31,7 +31,7 @@ public class AppConfigServiceTests
             ]
         });
 
-        var dev = Assert.Single(await AppConfigService.GetEnvironmentsAsync());
+        var dev = Assert.Single(await AppConfigService.GetEnvironmentsAsync(), e => e.Key == "DEV");
         Assert.Equal(("DEV", "Development", "#123456"), (dev.Key, dev.DisplayName, dev.ColorCode));
         var sql = dev.Servers[0];
         Assert.Equal(("127.0.0.1,14330", "SqlServer", "sa", "secret", true, 5), (sql.DataSource, sql.AuthenticationType,
@@ -44,7 +44,7 @@ public class AppConfigServiceTests
 
         await AppConfigService.SaveEnvironmentAsync(new EnvironmentConfig { Key = "uat", DisplayName = "UAT" });
         await AppConfigService.DeleteEnvironmentAsync("dev");
-        Assert.Equal(["UAT"], await KeysAsync());
+        Assert.Equal([.. DefaultKeys, "UAT"], await KeysAsync());
     }
 
     [Fact]
@@ -57,9 +57,29 @@ public class AppConfigServiceTests
         await File.WriteAllTextAsync(path, "{ not json");
         Assert.Equal(DefaultKeys, await KeysAsync());
 
-        File.Delete(path);
-        await AppConfigService.SaveEnvironmentAsync(new EnvironmentConfig { Key = "OFF", DisplayName = "Off", IsActive = false });
+        await File.WriteAllTextAsync(path, """{ "Environments": { "OFF": { "IsActive": false } } }""");
         Assert.Equal(DefaultKeys, await KeysAsync());
+    }
+
+    [Fact]
+    public async Task RemovingABuiltInEnvironmentKeepsTheOtherTwo()
+    {
+        File.Delete(AppConfigService.GetUserSettingsPath());
+        await AppConfigService.DeleteEnvironmentAsync("SANDBOX");
+        Assert.Equal(["TEST", "PROD"], await KeysAsync());
+    }
+
+    [Fact]
+    public async Task AddingAServerToABuiltInEnvironmentKeepsTheOtherTwo()
+    {
+        File.Delete(AppConfigService.GetUserSettingsPath());
+        var test = (await AppConfigService.GetEnvironmentAsync("TEST"))!;
+        test.Servers.Add(new ServerConfig { DataSource = "localhost" });
+        await AppConfigService.SaveEnvironmentAsync(test);
+
+        var environments = await AppConfigService.GetEnvironmentsAsync();
+        Assert.Equal(DefaultKeys, environments.Select(e => e.Key));
+        Assert.Equal(["localhost"], environments[0].Servers.Select(s => s.DataSource));
     }
 
     [Fact]
@@ -79,10 +99,10 @@ public class AppConfigServiceTests
         await AppConfigService.MigrateLegacyServersAsync(legacy);
 
         var environments = await AppConfigService.GetEnvironmentsAsync();
-        Assert.Equal(["TEST", "PROD"], environments.Select(e => e.Key));
+        Assert.Equal(DefaultKeys, environments.Select(e => e.Key));
         Assert.Equal(["old-test-1", "old-test-2"], environments[0].Servers.Select(s => s.DataSource));
         Assert.All(environments[0].Servers, s => Assert.Equal("Windows", s.AuthenticationType));
-        Assert.True(environments[1].IsProduction);
+        Assert.Equal(["new-prod"], environments[2].Servers.Select(s => s.DataSource));
     }
 
     [Fact]

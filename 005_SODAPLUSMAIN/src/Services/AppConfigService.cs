@@ -69,6 +69,12 @@ namespace SODA_PLUS_MAIN.Services
 
         public static async Task SaveEnvironmentAsync(Models.EnvironmentConfig environment)
         {
+            await KeepListedDefaultsAsync();
+            await WriteEnvironmentAsync(environment);
+        }
+
+        private static async Task WriteEnvironmentAsync(Models.EnvironmentConfig environment)
+        {
             // Each save rereads the whole file and writes it back. Other top-level keys and other
             // environments are kept as they are.
             await UpsertJsonAsync(userScoped: true, mutate: root =>
@@ -131,6 +137,7 @@ namespace SODA_PLUS_MAIN.Services
 
         public static async Task DeleteEnvironmentAsync(string environmentKey)
         {
+            await KeepListedDefaultsAsync();
             await UpsertJsonAsync(userScoped: true, mutate: root =>
             {
                 if (root["Environments"] is JsonObject envRoot)
@@ -138,6 +145,18 @@ namespace SODA_PLUS_MAIN.Services
                     envRoot.Remove(environmentKey.ToUpperInvariant());
                 }
             });
+        }
+
+        /// <summary>
+        /// While the user file holds no active environment the built-in set is listed, so an edit
+        /// starts from that set and the file then holds what the list showed plus the edit.
+        /// </summary>
+        private static async Task KeepListedDefaultsAsync()
+        {
+            var user = await LoadJsonAsync(GetUserSettingsPath());
+            if (user["Environments"] is JsonObject envObj
+                && envObj.Any(kvp => kvp.Value is JsonObject node && (node["IsActive"]?.GetValue<bool>() ?? true))) return;
+            foreach (var env in GetDefaultEnvironments()) await WriteEnvironmentAsync(env);
         }
 
         public static async Task SaveEnvironmentsAsync(List<Models.EnvironmentConfig> environments)
