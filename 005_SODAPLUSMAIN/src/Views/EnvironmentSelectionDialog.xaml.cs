@@ -11,6 +11,10 @@ public partial class EnvironmentSelectionDialog : Window
     /// </summary>
     public EnvironmentConfig? SelectedEnvironment { get; private set; }
     /// <summary>
+    /// The remembered environment key, selected when the list holds it.
+    /// </summary>
+    public string? RememberedKey { get; init; }
+    /// <summary>
     /// Holds every loaded environment, inactive ones included, while the list shows only active
     /// ones.
     /// </summary>
@@ -37,12 +41,12 @@ public partial class EnvironmentSelectionDialog : Window
 
             EnvironmentListBox.ItemsSource = displayItems;
 
-            // Select first environment by default
+            // Select the remembered environment, else the first
             if (displayItems.Count > 0)
             {
-                // Selecting the first item raises SelectionChanged, which enables Select and
-                // Remove.
-                EnvironmentListBox.SelectedIndex = 0;
+                // Selecting an item raises SelectionChanged, which enables Select and Remove.
+                EnvironmentListBox.SelectedIndex = Math.Max(0, displayItems.FindIndex(x =>
+                    x.Key.Equals(RememberedKey, StringComparison.OrdinalIgnoreCase)));
             }
             else
             {
@@ -105,7 +109,8 @@ public partial class EnvironmentSelectionDialog : Window
                 var newItem = ((List<EnvironmentDisplayItem>)EnvironmentListBox.ItemsSource)
                     .FirstOrDefault(x => x.Key.Equals(newEnv.Key, StringComparison.OrdinalIgnoreCase));
 
-                // An inactive new environment is not listed; the first item then stays selected.
+                // An inactive new environment is not listed; the remembered or first item then
+                // stays selected.
                 if (newItem != null)
                 {
                     EnvironmentListBox.SelectedItem = newItem;

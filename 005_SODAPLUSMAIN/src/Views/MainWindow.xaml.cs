@@ -42,6 +42,12 @@ JOIN sys.schemas s ON s.schema_id = o.schema_id";
     /// </summary>
     private (ServerConfig Server, string Database)? _listedSource;
 
+    /// <summary>
+    /// Passwords typed for servers added in this run, in memory only; used where a server has no
+    /// stored password.
+    /// </summary>
+    private readonly Dictionary<(string DataSource, string? Username), string> _typedPasswords = [];
+
     public MainWindow(IConfiguration configuration, INavigationService navigation, EnvironmentService environmentService,
         IAISessionService aiSessionService, IAIPromptService promptService, ChartingShell chartingShell)
     {
@@ -63,7 +69,7 @@ JOIN sys.schemas s ON s.schema_id = o.schema_id";
     /// </summary>
     public async Task<bool> SelectEnvironmentAsync()
     {
-        var dialog = new EnvironmentSelectionDialog();
+        var dialog = new EnvironmentSelectionDialog { RememberedKey = _environmentService.CurrentEnvironment };
         if (IsVisible)
             dialog.Owner = this;
         if (dialog.ShowDialog() != true || dialog.SelectedEnvironment == null)
@@ -79,6 +85,8 @@ JOIN sys.schemas s ON s.schema_id = o.schema_id";
         var environment = await _environmentService.GetCurrentEnvironmentConfigAsync();
         Title = $"SODA PLUS - {environment?.DisplayName ?? _environmentService.CurrentEnvironment} - {UserSessionManager.GetDisplayName()}";
         ServerListBox.ItemsSource = environment?.Servers.Where(s => s.IsActive).ToList();
+        ObjectListBox.ItemsSource = null;
+        _listedSource = null;
         if (ServerListBox.Items.Count > 0)
             ServerListBox.SelectedIndex = 0;
     }
@@ -86,7 +94,7 @@ JOIN sys.schemas s ON s.schema_id = o.schema_id";
     /// <summary>
     /// The one place where a connection string is built from a server's settings.
     /// </summary>
-    private static string BuildConnectionString(ServerConfig server, string database)
+    private string BuildConnectionString(ServerConfig server, string database)
     {
         var builder = new SqlConnectionStringBuilder
         {
@@ -99,7 +107,7 @@ JOIN sys.schemas s ON s.schema_id = o.schema_id";
         {
             builder.UserID = server.Username ?? string.Empty;
             builder.Password = string.IsNullOrEmpty(server.EncryptedPassword)
-                ? string.Empty
+                ? _typedPasswords.GetValueOrDefault((server.DataSource, server.Username), string.Empty)
                 : CredentialManager.DecryptPassword(server.EncryptedPassword);
         }
         else
@@ -128,6 +136,7 @@ JOIN sys.schemas s ON s.schema_id = o.schema_id";
         }
 
         environment.Servers.Add(dialog.Result);
+        _typedPasswords[(dialog.Result.DataSource, dialog.Result.Username)] = dialog.PasswordBox.Password;
         await AppConfigService.SaveEnvironmentAsync(environment);
         await LoadServersAsync();
         _navigation.UpdateStatus($"Server {dialog.Result.DataSource} added to {environment.DisplayName}");
