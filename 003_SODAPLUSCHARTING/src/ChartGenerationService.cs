@@ -173,12 +173,11 @@ public class ChartGenerationService
         // Recursively process children
         if (dep.Children?.Any() == true)
         {
-            // Children are always drawn as "uses" edges away from their parent, even under a
-            // dependent. There is no depth or cycle guard, so a cyclic Children graph recurses
-            // until the stack overflows.
+            // Children keep their parent's edge label and direction. There is no depth or cycle
+            // guard, so a cyclic Children graph recurses until the stack overflows.
             foreach (DependencyObject child in dep.Children)
             {
-                RenderDependencyNode(sb, child, nodeId, "uses", processedNodes, isIncoming: true);
+                RenderDependencyNode(sb, child, nodeId, edgeLabel, processedNodes, isIncoming);
             }
         }
     }
@@ -221,9 +220,9 @@ public class ChartGenerationService
         {
             foreach (DependencyObject child in dep.Children)
             {
-                // Same recursion rules as the quick renderer: children always point away, shared
+                // Same recursion rules as the quick renderer: children keep the parent's edge, shared
                 // id set, no cycle guard.
-                RenderDetailedDependencyNode(sb, child, nodeId, "uses", processedNodes, isIncoming: true);
+                RenderDetailedDependencyNode(sb, child, nodeId, edgeLabel, processedNodes, isIncoming);
             }
         }
     }

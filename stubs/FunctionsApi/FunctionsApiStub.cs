@@ -229,7 +229,11 @@ public sealed class FunctionsApiStub : IDisposable
                     last = Str(m, "content") ?? "";
         if (last == null) return (400, Error("INVALID_REQUEST", "messages must contain a user message."));
 
-        var content = BuildReview(last);
+        // ChartWindow's request (a system message asking for a Mermaid graph) gets the chart its user message carries.
+        bool asksGraph = messages.EnumerateArray().Any(m => m.ValueKind == JsonValueKind.Object &&
+            string.Equals(Str(m, "role"), "system", StringComparison.OrdinalIgnoreCase) && (Str(m, "content") ?? "").Contains("Mermaid graph"));
+        int graph = last.IndexOf("graph TD", StringComparison.Ordinal);
+        var content = asksGraph && graph >= 0 ? last[graph..] : BuildReview(last);
         int promptTokens = last.Length / 4 + 1, completionTokens = content.Length / 4 + 1;
         return (200, new
         {

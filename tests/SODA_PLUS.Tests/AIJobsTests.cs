@@ -3,6 +3,7 @@ using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using SODA_PLUS_AI_REVIEW.Models;
 using SODA_PLUS_AI_REVIEW.Services;
+using SODA_PLUS_CHARTING;
 using SODA_PLUS_DEPENDENCIES.Models;
 using SODA_PLUS_DEPENDENCIES.Services;
 using SODA_PLUS_MAIN.Services;
@@ -83,15 +84,19 @@ public class AIJobsTests(FunctionsApiFixture api) : IClassFixture<FunctionsApiFi
     }
 
     [Fact]
-    public async Task ChartCallAnswersWithTheSessionsSettings()
+    public async Task AIChartCallAnswersWithTheGraphUsingTheSessionsSettings()
     {
         await api.SignInAsync();
         var config = new ConfigurationBuilder().Build();
+        var chart = new ChartGenerationService().GenerateDependencyChart("dbo.vw_OpenOrders", "View", new DependencyData());
 
+        // The messages ChartWindow sends.
         var answer = await ChartApi.SendMessageAsync((await KeyProvider.GetAsync(config, "DEV"))!, KeyProvider.GetApiEndpoint(config),
-            [("user", "MERGE dbo.Orders")], KeyProvider.GetModel(config), KeyProvider.GetTemperature(config));
+            [("system", "Answer only with a Mermaid graph TD that maps the dependencies of the SQL object."),
+                ("user", $"SQL code:\nSELECT * FROM dbo.Orders\n\nDependency chart:\n{chart}")],
+            KeyProvider.GetModel(config), KeyProvider.GetTemperature(config));
 
-        Assert.Contains("Review statement \"MERGE dbo.Orders\"", answer);
+        Assert.Equal(chart, answer);
     }
 
     [Fact]

@@ -74,17 +74,28 @@ public class ChartGenerationServiceTests
     }
 
     [Fact]
-    public void SharedObjectIsDeclaredOnceAndChildrenAlwaysUse()
+    public void SharedObjectIsDeclaredOnce()
     {
-        var data = Data([Node("Shared", "Table", 1)], [Node("Shared", "Table", 1), Node("Report", "View", 1, Node("Audit", "Table", 2))]);
+        var data = Data([Node("Shared", "Table", 1)], [Node("Shared", "Table", 1)]);
 
         var lines = Lines(_service.GenerateDependencyChart("x", "P", data));
 
         Assert.Single(lines, l => l.StartsWith("dbo_Shared["));
         Assert.Contains("x -->|uses| dbo_Shared", lines);
         Assert.Contains("dbo_Shared -->|used by| x", lines);
-        Assert.Contains("dbo_Report -->|uses| dbo_Audit", lines);
-        Assert.DoesNotContain("dbo_Audit -->|used by| dbo_Report", lines);
+    }
+
+    [Fact]
+    public void SecondLevelCallersPointLikeTheFirst()
+    {
+        var data = Data([], [Node("vw_CustomerOrders", "View", 1, Node("usp_ProcessOrders", "Procedure", 2))]);
+
+        foreach (var chart in new[] { _service.GenerateDependencyChart("dbo.Orders", "Table", data),
+                     _service.GenerateDetailedDependencyChart("dbo.Orders", "Table", data) })
+        {
+            Assert.Contains("dbo_vw_CustomerOrders -->|used by| dbo_Orders", Lines(chart));
+            Assert.Contains("dbo_usp_ProcessOrders -->|used by| dbo_vw_CustomerOrders", Lines(chart));
+        }
     }
 
     [Fact]
