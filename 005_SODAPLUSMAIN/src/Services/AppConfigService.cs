@@ -34,6 +34,21 @@ namespace SODA_PLUS_MAIN.Services
 
         public static async Task<List<Models.EnvironmentConfig>> GetEnvironmentsAsync()
         {
+            var list = await GetUserEnvironmentsAsync();
+            if (list.Count > 0) return list;
+            // Defaults are returned when the file is missing, when parsing throws, and also when
+            // every stored environment has IsActive false. A user who deactivates all environments
+            // therefore sees the three built-in ones.
+            return GetDefaultEnvironments();
+        }
+
+        /// <summary>
+        /// The active environments of the user file; empty when the file is missing, unreadable
+        /// or holds none.
+        /// </summary>
+        private static async Task<List<Models.EnvironmentConfig>> GetUserEnvironmentsAsync()
+        {
+            var list = new List<Models.EnvironmentConfig>();
             string userPath = GetUserSettingsPath();
             if (File.Exists(userPath))
             {
@@ -42,21 +57,16 @@ namespace SODA_PLUS_MAIN.Services
                     var user = await LoadJsonAsync(userPath);
                     if (user["Environments"] is JsonObject envObj)
                     {
-                        var list = new List<Models.EnvironmentConfig>();
                         foreach (var kvp in envObj)
                         {
                             var cfg = ParseEnvironmentConfig(kvp.Key, kvp.Value as JsonObject);
                             if (cfg != null && cfg.IsActive) list.Add(cfg);
                         }
-                        if (list.Count > 0) return list;
                     }
                 }
-                catch { /* fall through */ }
+                catch { list.Clear(); }
             }
-            // Defaults are returned when the file is missing, when parsing throws, and also when
-            // every stored environment has IsActive false. A user who deactivates all environments
-            // therefore sees the three built-in ones.
-            return GetDefaultEnvironments();
+            return list;
         }
 
         public static async Task<Models.EnvironmentConfig?> GetEnvironmentAsync(string environmentKey)
@@ -153,9 +163,7 @@ namespace SODA_PLUS_MAIN.Services
         /// </summary>
         private static async Task KeepListedDefaultsAsync()
         {
-            var user = await LoadJsonAsync(GetUserSettingsPath());
-            if (user["Environments"] is JsonObject envObj
-                && envObj.Any(kvp => kvp.Value is JsonObject node && (node["IsActive"]?.GetValue<bool>() ?? true))) return;
+            if ((await GetUserEnvironmentsAsync()).Count > 0) return;
             foreach (var env in GetDefaultEnvironments()) await WriteEnvironmentAsync(env);
         }
 
