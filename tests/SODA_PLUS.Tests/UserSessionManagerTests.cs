@@ -2,6 +2,9 @@ using System.IO;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
+using Microsoft.Extensions.Configuration;
+using SODA_PLUS_AI_REVIEW.Services;
+using SODA_PLUS_CHARTING.Services;
 using SODA_PLUS_DEPENDENCIES.Services;
 
 namespace SODA_PLUS.Tests;
@@ -71,5 +74,21 @@ public class UserSessionManagerTests
         UserSessionManager.RefreshSession();
         Assert.False(UserSessionManager.HasValidSession());
         Assert.Null(UserSessionManager.GetSessionToken());
+    }
+
+    [Fact]
+    public void ZeroTemperatureIsASetting()
+    {
+        WriteSession(new
+        {
+            ApiKey = "key-1", SessionToken = "token-1", ApiEndpoint = "http://127.0.0.1:1/v1/chat/completions",
+            ModelName = "model-x", Temperature = 0.0, MaxTokens = 900
+        });
+        var config = new ConfigurationBuilder().Build();
+
+        Assert.Equal(0.0, GrokKeyProvider.GetTemperature(config));
+        var review = new AIConfigurationService(config);
+        Assert.True(review.IsConfigured());
+        Assert.Equal(0.0, review.GetTemperature());
     }
 }

@@ -53,9 +53,8 @@ namespace SODA_PLUS_AI_REVIEW.Services
         {
             // Get temperature from UserSessionManager (set during login)
             var temperature = UserSessionManager.GetTemperature();
-            // Zero or a negative value counts as missing, so a temperature of 0 always throws
-            // here.
-            if (!temperature.HasValue || temperature.Value <= 0)
+            // Zero is a valid setting; only an absent or negative value counts as missing.
+            if (!temperature.HasValue || temperature.Value < 0)
                 throw new InvalidOperationException("Temperature setting not found in user session.\n\nPlease login again to refresh your session configuration.");
             return (double)temperature.Value;
         }
@@ -101,7 +100,7 @@ namespace SODA_PLUS_AI_REVIEW.Services
                        !string.IsNullOrEmpty(apiKey) &&
                        !string.IsNullOrEmpty(apiEndpoint) &&
                        !string.IsNullOrEmpty(modelName) &&
-                       temperature.HasValue && temperature.Value > 0 &&
+                       temperature.HasValue && temperature.Value >= 0 &&
                        maxTokens.HasValue && maxTokens.Value > 0;
             }
             catch (Exception)

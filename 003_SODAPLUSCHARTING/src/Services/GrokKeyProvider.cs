@@ -82,9 +82,8 @@ public static class GrokKeyProvider
     {
         var temperature = UserSessionManager.GetTemperature();
         
-        // Zero counts as missing, so a session temperature of exactly 0 is rejected and the app is
-        // told to close.
-        if (!temperature.HasValue || temperature.Value <= 0)
+        // Zero is a valid setting (deterministic output); only an absent or negative value is missing.
+        if (!temperature.HasValue || temperature.Value < 0)
         {
             var errorMessage = "Temperature setting not found in user session. Please login again.";
             ShowErrorMessage(errorMessage + "\n\nThe application will now close.");
