@@ -120,10 +120,11 @@ namespace SODA_PLUS_DEPENDENCIES.Controls
                 CodeTitle.Text = $"{objectInfo.Type}: {objectInfo.FullName}";
                 CodeBreadcrumb.Text = $"{objectInfo.Server}.{objectInfo.Database} • {objectInfo.Environment}";
 
-                // Load dependencies
-                await LoadDependenciesAsync();
-
-                StatusChanged?.Invoke(this, $"Analysis loaded for {objectInfo.FullName}");
+                // Load dependencies; a failed load keeps its error as the status
+                if (await LoadDependenciesAsync())
+                {
+                    StatusChanged?.Invoke(this, $"Analysis loaded for {objectInfo.FullName}");
+                }
             }
             catch (Exception ex)
             {
@@ -131,9 +132,9 @@ namespace SODA_PLUS_DEPENDENCIES.Controls
             }
         }
 
-        private async Task LoadDependenciesAsync()
+        private async Task<bool> LoadDependenciesAsync()
         {
-            if (_viewModel == null) return;
+            if (_viewModel == null) return false;
 
             try
             {
@@ -145,10 +146,12 @@ namespace SODA_PLUS_DEPENDENCIES.Controls
                 
                 // Load the SP definition after dependencies
                 await LoadInitialObjectDefinition();
+                return true;
             }
             catch (Exception ex)
             {
                 StatusChanged?.Invoke(this, $"Error loading dependencies: {ex.Message}");
+                return false;
             }
         }
 
@@ -754,7 +757,7 @@ namespace SODA_PLUS_DEPENDENCIES.Controls
         private void InitializeSyntaxHighlighting()
         {
             // Order: the registered "SQL" definition, then the embedded resource, then the
-            // built-in "T-SQL". Exceptions are swallowed so the control still constructs if
+            // built-in "TSQL". Exceptions are swallowed so the control still constructs if
             // highlighting cannot be set.
             try
             {
@@ -812,7 +815,7 @@ namespace SODA_PLUS_DEPENDENCIES.Controls
         private void TryFallbackTSqlHighlighting()
         {
             // Use the built-in T-SQL highlighting if available
-            var tSqlDefinition = HighlightingManager.Instance.GetDefinition("T-SQL");
+            var tSqlDefinition = HighlightingManager.Instance.GetDefinition("TSQL");
             
             if (tSqlDefinition != null)
             {
@@ -829,7 +832,7 @@ namespace SODA_PLUS_DEPENDENCIES.Controls
                 // Sets a definition only when none is applied yet. An already chosen definition is
                 // left in place.
                 var sqlDef = HighlightingManager.Instance.GetDefinition("SQL") ?? 
-                             HighlightingManager.Instance.GetDefinition("T-SQL");
+                             HighlightingManager.Instance.GetDefinition("TSQL");
                 if (sqlDef != null)
                 {
                     CodeEditor.SyntaxHighlighting = sqlDef;
