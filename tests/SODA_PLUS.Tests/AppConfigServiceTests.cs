@@ -83,6 +83,28 @@ public class AppConfigServiceTests
     }
 
     [Fact]
+    public async Task ASaveWhileTheFileIsLockedFailsAndKeepsTheOtherEnvironments()
+    {
+        var path = AppConfigService.GetUserSettingsPath();
+        File.Delete(path);
+        await AppConfigService.SaveEnvironmentAsync(new EnvironmentConfig { Key = "UAT", DisplayName = "UAT" });
+
+        using (File.Open(path, FileMode.Open, FileAccess.Read, FileShare.None))
+            await Assert.ThrowsAnyAsync<IOException>(() =>
+                AppConfigService.SaveEnvironmentAsync(new EnvironmentConfig { Key = "DEV", DisplayName = "DEV" }));
+        Assert.Equal([.. DefaultKeys, "UAT"], await KeysAsync());
+    }
+
+    [Fact]
+    public async Task ServersSavedAsAFlatListReadBack()
+    {
+        File.Delete(AppConfigService.GetUserSettingsPath());
+        await AppConfigService.SaveServersForEnvironmentAsync("dev", ["alpha", "beta"]);
+        var dev = (await AppConfigService.GetEnvironmentAsync("DEV"))!;
+        Assert.Equal(["alpha", "beta"], dev.Servers.Select(s => s.DataSource));
+    }
+
+    [Fact]
     public async Task LegacyServerListsMigrateToEnvironments()
     {
         var legacy = new ConfigurationBuilder().AddInMemoryCollection(new Dictionary<string, string?>

@@ -346,7 +346,14 @@ namespace SODA_PLUS_MAIN.Services
             {
                 foreach (var item in serversArr)
                 {
-                    // Array items that are not objects are skipped.
+                    // A string item is a server saved by SaveServersForEnvironmentAsync and reads
+                    // as that DataSource with the defaults below. Other items that are not objects
+                    // are skipped.
+                    if (item is JsonValue srvValue && srvValue.TryGetValue<string>(out var dataSource))
+                    {
+                        cfg.Servers.Add(new Models.ServerConfig { DataSource = dataSource });
+                        continue;
+                    }
                     if (item is not JsonObject srvNode) continue;
                     // Missing fields fall back to an empty DataSource, "Windows" authentication,
                     // TrustServerCertificate true, a 30 second timeout and IsActive true. A value
@@ -403,15 +410,16 @@ namespace SODA_PLUS_MAIN.Services
                 if (File.Exists(path))
                 {
                     await using var fs = File.OpenRead(path);
-                    // A file whose root is not a JSON object, or that cannot be read, becomes an
+                    // A file whose root is not a JSON object, or that does not parse, becomes an
                     // empty object. The next save then overwrites it with only the mutated
                     // content.
                     return (await JsonNode.ParseAsync(fs).ConfigureAwait(false)) as JsonObject ?? new JsonObject();
                 }
             }
-            catch
+            catch (JsonException)
             {
-                // Corrupt or unreadable - start fresh.
+                // Corrupt - start fresh. A file that cannot be opened throws, so a save fails
+                // instead of overwriting it.
             }
             return new JsonObject();
         }

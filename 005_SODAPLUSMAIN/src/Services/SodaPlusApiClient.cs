@@ -119,8 +119,9 @@ namespace SODA_PLUS_MAIN.Services
                     throw new InvalidOperationException($"No API keys available: {errorResponse?.Message}");
                 }
 
-                // Any other failure status throws HttpRequestException, which the catch below
-                // rewraps as a connectivity message.
+                // Any other failure status throws HttpRequestException carrying that status, which
+                // passes through the general catch; only failures without a status are rewrapped
+                // below as a connectivity message.
                 response.EnsureSuccessStatusCode();
 
                 var result = await response.Content.ReadFromJsonAsync<UserLoginResponse>(cancellationToken);
@@ -131,7 +132,7 @@ namespace SODA_PLUS_MAIN.Services
                 // null.
                 return result ?? throw new InvalidOperationException("Registration response was null");
             }
-            catch (HttpRequestException ex)
+            catch (HttpRequestException ex) when (ex.StatusCode == null)
             {
                 _logger.LogError(ex, "HTTP error during user registration");
                 // Errors that are not HTTP-level pass through the general catch unchanged after
@@ -217,14 +218,16 @@ namespace SODA_PLUS_MAIN.Services
                 if (responseBody.Contains("\"error\""))
                 {
                     // A 2xx body can still carry an "error" property; the text check is a plain
-                    // substring match, so any body containing that quoted word takes this path.
+                    // substring match that only finds candidates, and a body fails here only when
+                    // its own "error" property is set.
                     try
                     {
                         // The InvalidOperationException thrown inside the try is not a
                         // JsonException, so it escapes this catch; only unparsable bodies use the
                         // raw-text message.
                         var errorResponse = JsonSerializer.Deserialize<ApiErrorResponse>(responseBody, jsonOptions);
-                        throw new InvalidOperationException($"Login failed: {errorResponse?.Message ?? "Unknown error"}\nDetails: {errorResponse?.Details}");
+                        if (errorResponse?.Error != null)
+                            throw new InvalidOperationException($"Login failed: {errorResponse?.Message ?? "Unknown error"}\nDetails: {errorResponse?.Details}");
                     }
                     catch (JsonException)
                     {

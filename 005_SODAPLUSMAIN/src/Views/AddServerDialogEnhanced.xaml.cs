@@ -1,6 +1,7 @@
 using System;
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Controls.Primitives;
 using SODA_PLUS_MAIN.Models;
 using Microsoft.Data.SqlClient;
 using System.Data;
@@ -10,8 +11,8 @@ namespace SODA_PLUS_MAIN.Views;
 public partial class AddServerDialogEnhanced : Window
 {
     /// <summary>
-    /// Set true only by a test that returned a row; any failed test resets it. Editing a field
-    /// afterwards does not clear it, so OK can skip the prompt for values that were never tested.
+    /// Set true only by a test that returned a row; any failed test resets it, and so does editing
+    /// the server name, authentication type or credentials afterwards.
     /// </summary>
     private bool _testConnectionPassed = false;
 
@@ -21,6 +22,9 @@ public partial class AddServerDialogEnhanced : Window
     {
         InitializeComponent();
         LoadRecentServers();
+        ServerNameComboBox.AddHandler(TextBoxBase.TextChangedEvent, new TextChangedEventHandler((s, e) => _testConnectionPassed = false));
+        UsernameTextBox.TextChanged += (s, e) => _testConnectionPassed = false;
+        PasswordBox.PasswordChanged += (s, e) => _testConnectionPassed = false;
     }
 
     private void LoadRecentServers()
@@ -33,6 +37,7 @@ public partial class AddServerDialogEnhanced : Window
 
     private void AuthType_Changed(object sender, RoutedEventArgs e)
     {
+        _testConnectionPassed = false;
         // Checked fires during InitializeComponent because WindowsAuthRadio starts checked, before
         // later named elements exist, so the null checks keep that first call from throwing.
         if (SqlAuthPanel != null && SqlAuthRadio != null && UsernameTextBox != null)

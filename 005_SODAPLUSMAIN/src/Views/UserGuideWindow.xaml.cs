@@ -49,8 +49,8 @@ namespace SODA_PLUS_MAIN.Views
                 // Initialize WebView2
                 await UserGuideWebView.EnsureCoreWebView2Async(null);
                 // The flag is set as soon as the core exists, before the guide loads.
-                // FindNext_Click checks it, so a search started before initialization finishes
-                // does nothing.
+                // FindNext_Click and ClearSearch_Click check it, so a search or reload started
+                // before initialization finishes does nothing.
                 _isWebViewInitialized = true;
 
                 // Enable right-click context menu (includes Copy)
@@ -245,6 +245,10 @@ namespace SODA_PLUS_MAIN.Views
             SearchTextBox.Clear();
             // Focus returns to the search box so the user can type a new term straight away.
             SearchTextBox.Focus();
+            // Until the web view is ready there is no page to reload, and the status keeps its
+            // message.
+            if (!_isWebViewInitialized)
+                return;
             
             // Reload the guide to clear highlights
             LoadUserGuide();
