@@ -63,6 +63,8 @@ public class AIReviewSuggestionTests
         Assert.StartsWith("Commented-Out Code: The block", groups[1].SubItems[0].Content);
         Assert.Equal(new[] { "Moderate to Major (depending on context).", "Minor." },
             groups[2].SubItems.Where(s => s.Type == "Severity").Select(s => s.Content));
+        Assert.Equal(new[] { "Delete unnecessary comments and code. If this is auto-generated, avoid committing it.", "Reformat for readability (e.g., consistent 4-space indents)." },
+            groups[1].SubItems.Where(s => s.Type == "Fix").Select(s => s.Content));
     }
 
     [Fact]

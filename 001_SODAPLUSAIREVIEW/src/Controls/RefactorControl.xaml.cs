@@ -31,10 +31,13 @@ namespace SODA_PLUS_AI_REVIEW.Controls
         private string _lastDiffChanges;
         private bool _showOnlyChanges;
         private RefactorStage _stage = RefactorStage.Idle;
+        private bool _hasPlan;
+        private List<Suggestion> _executed = new List<Suggestion>();
 
         /// <summary>
         /// Plan Selected moves Idle to Planned, and Execute Plan moves Planned to Executed. Apply
-        /// Single jumps to Executed from any stage. Revert Preview drops back to Planned.
+        /// Single jumps to Executed from any stage. Revert Preview drops back to Planned, or to Idle
+        /// when no plan stands.
         /// </summary>
         private enum RefactorStage
         {
@@ -133,6 +136,7 @@ Constraints:
 
             PlanTextBox.Text = $"=== REFACTOR PLAN ===\n\nPrompt to AI:\n{prompt}\n\n(Waiting for AI response - Execute Plan to continue)";
             _stage = RefactorStage.Planned;
+            _hasPlan = true;
             
             StatusChanged?.Invoke(this, $"Plan created for {selected.Count} suggestions - Ready to execute");
         }
@@ -172,6 +176,7 @@ Constraints:
             _refactoredCode = mergedDiff.ToString();
             ShowDiff(_originalCode, _refactoredCode);
             _stage = RefactorStage.Executed;
+            _executed = selected;
 
             StatusChanged?.Invoke(this, $"Executed plan for {selected.Count} suggestions - Review diff");
         }
@@ -202,6 +207,8 @@ Constraints:
             ShowDiff(_originalCode, _refactoredCode);
             // Going straight to Executed lets Accept Refactor work without any plan.
             _stage = RefactorStage.Executed;
+            _executed = selected;
+            _hasPlan = false;
 
             StatusChanged?.Invoke(this, $"Applied suggestion: {suggestion.Description}");
         }
@@ -272,8 +279,8 @@ Constraints:
                 return;
             }
 
-            // Mark selected suggestions as applied
-            var selected = Suggestions.Where(s => s.Selected && !s.Applied && !s.Conflict).ToList();
+            // Mark the selected suggestions that the last run covered as applied
+            var selected = _executed.Where(s => s.Selected && !s.Applied && !s.Conflict).ToList();
             foreach (var suggestion in selected)
             {
                 suggestion.Applied = true;
@@ -291,8 +298,9 @@ Constraints:
             _refactoredCode = null;
             _lastDiffFull = null;
             PreviewTextBox.Text = "";
-            // Back to Planned, so Execute Plan can run again while the plan text stays shown.
-            _stage = RefactorStage.Planned;
+            // Back to Planned when a plan stands, so Execute Plan can run again while the plan text
+            // stays shown.
+            _stage = _hasPlan ? RefactorStage.Planned : RefactorStage.Idle;
             
             StatusChanged?.Invoke(this, "Preview reverted");
         }

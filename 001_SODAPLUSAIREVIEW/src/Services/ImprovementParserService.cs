@@ -167,11 +167,15 @@ namespace SODA_PLUS_AI_REVIEW.Services
                         });
                     }
 
-                    // Start new subsection
-                    currentSubType = CleanSubSectionHeader(trimmedLine);
-                    // Each header closes the previous block. A header with no content lines after
-                    // it adds no sub-item.
+                    // Start new subsection. A value on the header line itself, as in "Effort: Low",
+                    // is its first content line.
+                    var colon = trimmedLine.IndexOf(':');
+                    currentSubType = CleanSubSectionHeader(trimmedLine.Substring(0, colon + 1));
+                    // Each header closes the previous block. A header with no content after it
+                    // adds no sub-item.
                     currentSubContent.Clear();
+                    if (colon + 1 < trimmedLine.Length)
+                        currentSubContent.Add(trimmedLine.Substring(colon + 1).Trim());
                 }
                 else
                 {
@@ -535,7 +539,7 @@ namespace SODA_PLUS_AI_REVIEW.Services
             var subItems = new List<ImprovementSubItem>();
 
             // Parse bullet points with bold headings: - **Title:** Content
-            var bulletPattern = @"(?:^|\n)\s*[-*•]\s*\*\*([^*:]+)(?:\*\*:?)?\s*(.+?)(?=\n\s*[-*•]|\z)";
+            var bulletPattern = @"(?:^|\n)\s*[-*•]\s*\*\*([^*:]+)(?::?\*\*:?)?\s*(.+?)(?=\n\s*[-*•]|\z)";
             var matches = Regex.Matches(content, bulletPattern, RegexOptions.Multiline | RegexOptions.Singleline);
 
             foreach (Match match in matches)
@@ -581,7 +585,7 @@ namespace SODA_PLUS_AI_REVIEW.Services
             var subItems = new List<ImprovementSubItem>();
 
             // Parse improvements with severity and fixes
-            var improvementPattern = @"(?:^|\n)\s*[-*•]\s*\*\*([^*:]+)(?:\*\*:?)?\s*(.*?)(?:\*Severity[:\s]*([^*]+?)\*).*?(?:\*Fix[:\s]*([^*]+?)\*)?";
+            var improvementPattern = @"(?:^|\n)\s*[-*•]\s*\*\*([^*:]+)(?::?\*\*:?)?\s*(.*?)(?:\*Severity[:\s]*([^*]+?)\*)\s*(?:\*Fix\*?[:\s]*([^*\n]+))?";
             var matches = Regex.Matches(categoryContent, improvementPattern, RegexOptions.Multiline | RegexOptions.Singleline);
 
             foreach (Match match in matches)
@@ -771,8 +775,8 @@ This SQL Server stored procedure appears to be a custom error-handling utility..
                     continue;
                 }
 
-                // Only "```sql" opens a code block. A bare "```" only closes one and is otherwise
-                // skipped.
+                // "```sql" opens a code block. A bare "```" closes one that holds code; right after
+                // "Example Code:" it is the opening fence. Either way the fence line is skipped.
                 if (line.Equals("```sql", StringComparison.OrdinalIgnoreCase) || line.Equals("```", StringComparison.OrdinalIgnoreCase))
                 {
                     if (line.Equals("```sql", StringComparison.OrdinalIgnoreCase))
@@ -780,7 +784,7 @@ This SQL Server stored procedure appears to be a custom error-handling utility..
                         inCodeBlock = true;
                         currentField = "Example Code";
                     }
-                    else if (inCodeBlock)
+                    else if (inCodeBlock && currentSugg?.ExampleCode?.Length > 0)
                     {
                         inCodeBlock = false;
                     }
