@@ -59,13 +59,35 @@ public class AIJobsTests(FunctionsApiFixture api) : IClassFixture<FunctionsApiFi
     {
         await api.SignInAsync();
         using (var disabled = Services(disableGrok: true))
-            Assert.Equal("Grok AI is disabled in configuration.", (await AnalyzeAsync(disabled, "SELECT 1")).Content);
+            Assert.Equal("Grok AI is disabled in configuration.", (await AnalyzeAsync(disabled, "SELECT 1")).ErrorMessage);
 
         UserSessionService.DeleteSession();
         UserSessionManager.RefreshSession();
         using var services = Services();
         Assert.Equal("Grok AI is not properly configured. Please check your API key and endpoint settings.",
-            (await AnalyzeAsync(services, "SELECT 1")).Content);
+            (await AnalyzeAsync(services, "SELECT 1")).ErrorMessage);
+    }
+
+    [Fact]
+    public async Task ChatFailureIsAFailedAnalysisAndAFailedPrompt()
+    {
+        var (_, login) = await api.SignInAsync();
+        login.ApiKey = "wrong-key";
+        await UserSessionService.SaveSessionAsync(login);
+        UserSessionManager.RefreshSession();
+        using var services = Services();
+        var sessions = services.GetRequiredService<IAISessionService>();
+        var received = 0;
+        sessions.ResponseReceived += (_, _) => received++;
+        var conversation = await sessions.CreateSessionAsync(new ObjectInfo { FullName = "dbo.usp_Load" }, "Server=.;");
+
+        var response = await AnalyzeAsync(services, "SELECT 1");
+        await Assert.ThrowsAsync<InvalidOperationException>(() => sessions.SendPromptAsync(conversation.SessionId, "SELECT 2"));
+
+        Assert.False(response.IsSuccess);
+        Assert.Contains("Unauthorized", response.ErrorMessage);
+        Assert.Equal(0, received);
+        Assert.Equal([("user", "SELECT 2")], conversation.Messages.Select(m => (m.Role, m.Content)));
     }
 
     [Fact]

@@ -60,6 +60,18 @@ public class AIReviewResponseTests
     }
 
     [Fact]
+    public void HtmlLeavesCodeBlockLinesAndSnakeCaseIdentifiersAlone()
+    {
+        var formatter = new AIResponseHtmlFormatter();
+        const string content = "```sql\n------ Step 1\nSELECT 1\n```\nJoin `order_id` to customer_id, _not_ both";
+
+        var html = formatter.FormatAsHtml(content, AIPromptType.Summary).ReplaceLineEndings("\n");
+
+        Assert.Contains("------ Step 1\nSELECT 1\n</code></pre>", html);
+        Assert.Contains("<p>Join <code>order_id</code> to customer_id, <em>not</em> both</p>", html);
+    }
+
+    [Fact]
     public void HtmlHeaderBadgeFollowsSuccess()
     {
         var formatter = new AIResponseHtmlFormatter();

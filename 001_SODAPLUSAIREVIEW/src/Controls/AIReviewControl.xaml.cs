@@ -218,6 +218,7 @@ Completed: {response.Timestamp:yyyy-MM-dd HH:mm:ss}
 === END OF RESPONSE ===";
                     StatusText.Text = $"✅ Analysis completed - {response.PromptType.GetDisplayName()}";
                     ResponseTab.Header = $"✅ AI Response";
+                    _hasUnsavedChanges = true;
 
                     // Generate HTML formatted view
                     await DisplayFormattedResponse(response);
@@ -554,6 +555,14 @@ Sent: {DateTime.Now:yyyy-MM-dd HH:mm:ss}
 
                 _currentResponse = response;
 
+                if (!response.IsSuccess)
+                {
+                    ResponseTextBox.Text = $"❌ Custom prompt failed: {response.ErrorMessage}";
+                    StatusText.Text = "❌ Custom prompt failed";
+                    ResponseTab.Header = "❌ AI Response";
+                    return;
+                }
+
                 ResponseTextBox.Text = $@"=== CUSTOM AI RESPONSE ===
 Completed: {DateTime.Now:yyyy-MM-dd HH:mm:ss}
 
@@ -564,8 +573,8 @@ Completed: {DateTime.Now:yyyy-MM-dd HH:mm:ss}
                 CustomPromptTextBox.Clear();
                 StatusText.Text = "✅ Custom prompt completed";
                 ResponseTab.Header = "✅ AI Response";
-                // Only a completed custom prompt marks the session as unsaved. Running Execute
-                // Analysis never sets this flag.
+                // A completed custom prompt, like a completed analysis, marks the session as
+                // unsaved.
                 _hasUnsavedChanges = true;
             }
             catch (Exception ex)

@@ -457,7 +457,10 @@ namespace SODA_PLUS_AI_REVIEW.Services
         if (!codeBlock) return;
 
         try {
-            const text = codeBlock.textContent;
+            // The copy button sits inside the block, so its caption is left out of the copied text
+            const copy = codeBlock.cloneNode(true);
+            copy.querySelectorAll('.copy-button').forEach(b => b.remove());
+            const text = copy.textContent.replace(/^\s*\n/, '');
             await navigator.clipboard.writeText(text);
             
             // Visual feedback
@@ -534,7 +537,13 @@ namespace SODA_PLUS_AI_REVIEW.Services
         const searchRegex = new RegExp(searchTerm.replace(/[.*+?^${}()|[\]\\]/g, '\\$&'), 'gi');
         let node;
         
+        // Collected first: replacing the walker's current node would end the walk
+        const textNodes = [];
         while (node = walker.nextNode()) {
+            textNodes.push(node);
+        }
+        
+        for (node of textNodes) {
             const text = node.nodeValue;
             const matches = text.match(searchRegex);
             
@@ -583,7 +592,10 @@ namespace SODA_PLUS_AI_REVIEW.Services
     function clearSearchHighlights() {
         document.querySelectorAll('mark.search-highlight').forEach(mark => {
             const text = document.createTextNode(mark.textContent);
-            mark.parentNode.replaceChild(text, mark);
+            const parent = mark.parentNode;
+            parent.replaceChild(text, mark);
+            // Joins the split text again, so a later search can match across it
+            parent.normalize();
         });
     }
 
@@ -829,11 +841,18 @@ namespace SODA_PLUS_AI_REVIEW.Services
             
             var sections = new System.Collections.Generic.List<string>();
             var currentSection = new StringBuilder();
+            bool inCodeBlock = false;
 
             foreach (var line in lines)
             {
+                // Lines inside a code block never start a section
+                if (line.Trim().StartsWith("```"))
+                {
+                    inCodeBlock = !inCodeBlock;
+                }
+
                 // Check if this line starts a new section
-                if (IsSectionHeader(line) && currentSection.Length > 0)
+                if (!inCodeBlock && IsSectionHeader(line) && currentSection.Length > 0)
                 {
                     sections.Add(currentSection.ToString());
                     currentSection.Clear();
@@ -1012,8 +1031,8 @@ namespace SODA_PLUS_AI_REVIEW.Services
             text = Regex.Replace(text, @"\*(.+?)\*", "<em>$1</em>");
             // The bold patterns run before the single-marker patterns so that "**x**" becomes
             // strong rather than nested em. Underscores inside identifiers such as my_var_name are
-            // matched here too. For example, "a_b_c" becomes "a<em>b</em>c".
-            text = Regex.Replace(text, @"_(.+?)_", "<em>$1</em>");
+            // not markers, so "a_b_c" stays as it is.
+            text = Regex.Replace(text, @"(?<!\w)_(.+?)_(?!\w)", "<em>$1</em>");
 
             // Inline code
             text = Regex.Replace(text, @"`(.+?)`", "<code>$1</code>");

@@ -63,8 +63,8 @@ namespace SODA_PLUS_AI_REVIEW.Services
         {
             try
             {
-                // Disabled, unconfigured and service-error cases come back as ordinary text, so
-                // they are parsed and judged only by the length check.
+                // Disabled, unconfigured and service-error cases throw, so they come back as an
+                // unsuccessful response from the catch below.
                 var rawResponse = await GenerateAnalysisAsync(request);
 
                 var response = _responseParser.ParseResponse(rawResponse, request.PromptType);
@@ -97,7 +97,7 @@ namespace SODA_PLUS_AI_REVIEW.Services
                 throw new InvalidOperationException($"Session {sessionId} not found");
 
             // The user message is recorded before the call, so it stays in history even if the
-            // reply is an error text.
+            // call fails.
             session.AddUserMessage(prompt);
 
             var rawResponse = await GenerateCustomResponseAsync(prompt, promptType, session);
@@ -148,12 +148,12 @@ namespace SODA_PLUS_AI_REVIEW.Services
             // Check if Grok AI is disabled
             if (configService.GetDisableGrok())
             {
-                return "Grok AI is disabled in configuration.";
+                throw new InvalidOperationException("Grok AI is disabled in configuration.");
             }
 
             if (!configService.IsConfigured())
             {
-                return "Grok AI is not properly configured. Please check your API key and endpoint settings.";
+                throw new InvalidOperationException("Grok AI is not properly configured. Please check your API key and endpoint settings.");
             }
 
             // Generate the appropriate prompt based on the request
@@ -178,14 +178,14 @@ namespace SODA_PLUS_AI_REVIEW.Services
             }
             catch (Exception ex)
             {
-                // Failures are returned as text containing the full prompt and the endpoint, so
-                // callers see them as a normal reply.
-                return $"Grok AI Service Error\r\n" +
+                // Failures are thrown with a text containing the full prompt and the endpoint, so
+                // callers see them as a failed reply.
+                throw new InvalidOperationException($"Grok AI Service Error\r\n" +
                        $"======================\r\n\r\n" +
                        $"Error: {ex.Message}\r\n" +
                        $"Endpoint: {configService.GetApiEndpoint()}\r\n" +
                        $"Timestamp: {DateTime.Now:yyyy-MM-dd HH:mm:ss}\r\n\r\n" +
-                       $"Generated Prompt (for debugging):\r\n{prompt}";
+                       $"Generated Prompt (for debugging):\r\n{prompt}", ex);
             }
         }
 
@@ -211,12 +211,12 @@ namespace SODA_PLUS_AI_REVIEW.Services
             }
             catch (Exception ex)
             {
-                return $"Custom AI Response Error\r\n" +
+                throw new InvalidOperationException($"Custom AI Response Error\r\n" +
                        $"========================\r\n\r\n" +
                        $"Error: {ex.Message}\r\n" +
                        $"Session: {session.Title}\r\n" +
                        $"Timestamp: {DateTime.Now:yyyy-MM-dd HH:mm:ss}\r\n\r\n" +
-                       $"Original Prompt: {prompt}";
+                       $"Original Prompt: {prompt}", ex);
             }
         }
     }

@@ -67,7 +67,7 @@ namespace SODA_PLUS_AI_REVIEW.Services
                 }
             }
 
-            // Any other response shape throws, which GenerateAnalysisAsync turns into error text.
+            // Any other response shape throws, which AnalyzeObjectAsync reports as a failure.
             throw new Exception("Could not parse AI response");
         }
     }
