@@ -100,7 +100,8 @@ namespace SODA_PLUS_AI_REVIEW.Controls
                 }
             }
             
-            StatusChanged?.Invoke(this, $"Loaded {Suggestions.Count} suggestions for refactoring");
+            // Raised after construction, once the creator has subscribed to StatusChanged
+            Dispatcher.InvokeAsync(() => StatusChanged?.Invoke(this, $"Loaded {Suggestions.Count} suggestions for refactoring"));
         }
 
         private void PlanSelected_Click(object sender, RoutedEventArgs e)
