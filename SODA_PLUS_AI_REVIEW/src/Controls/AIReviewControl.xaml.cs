@@ -37,7 +37,7 @@ namespace SODA_PLUS_AI_REVIEW.Controls
         private List<ImprovementGroup> _improvementGroups = new List<ImprovementGroup>();
         private RefactorControl? _refactorControl;
         private bool _isWebViewInitialized = false;
-        private TaskCompletionSource<bool>? _webViewInitializationTask;
+        private TaskCompletionSource<bool>? _webViewInitializationSource;
         private string? _pendingHtmlContent = null;
 
         /// <summary>
@@ -58,7 +58,7 @@ namespace SODA_PLUS_AI_REVIEW.Controls
             // Created before InitializeWebView2Async starts, so the init can complete it and
             // DisplayFormattedResponse can await it. Its result is true when WebView2 is ready and
             // false when init failed.
-            _webViewInitializationTask = new TaskCompletionSource<bool>();
+            _webViewInitializationSource = new TaskCompletionSource<bool>();
 
             // Initialize WebView2 asynchronously
             InitializeWebView2Async();
@@ -109,7 +109,7 @@ namespace SODA_PLUS_AI_REVIEW.Controls
                 _isWebViewInitialized = true;
                 // TrySetResult rather than SetResult, so the catch block can call it again without
                 // throwing. If true was already set, the later false is ignored.
-                _webViewInitializationTask?.TrySetResult(true);
+                _webViewInitializationSource?.TrySetResult(true);
 
                 // Handle any pending content
                 if (!string.IsNullOrEmpty(_pendingHtmlContent))
@@ -169,7 +169,7 @@ namespace SODA_PLUS_AI_REVIEW.Controls
                 FormattedViewPlaceholder.Visibility = Visibility.Visible;
                 FormattedViewPlaceholder.Text = "WebView2 initialization failed: " + ex.Message;
 
-                _webViewInitializationTask?.TrySetResult(false);
+                _webViewInitializationSource?.TrySetResult(false);
             }
         }
 
@@ -287,13 +287,13 @@ Timestamp: {DateTime.Now:yyyy-MM-dd HH:mm:ss}";
                     string html = _htmlFormatter.FormatAsHtml(response.Content, response.PromptType, response);
 
                     // Set up timeout for WebView2 initialization (5 seconds)
-                    if (_webViewInitializationTask != null)
+                    if (_webViewInitializationSource != null)
                     {
                         // If WebView2 is already initialized, WhenAny returns at once. If it has
                         // not finished within 5 s, the HTML is parked in _pendingHtmlContent, and
                         // InitializeWebView2Async shows it when init completes.
                         var timeoutTask = Task.Delay(TimeSpan.FromSeconds(5));
-                        var completedTask = await Task.WhenAny(_webViewInitializationTask.Task, timeoutTask);
+                        var completedTask = await Task.WhenAny(_webViewInitializationSource.Task, timeoutTask);
 
                         if (completedTask == timeoutTask)
                         {
@@ -311,7 +311,7 @@ Timestamp: {DateTime.Now:yyyy-MM-dd HH:mm:ss}";
                         }
 
                         // Check if initialization was successful
-                        bool isInitializationSuccessful = await _webViewInitializationTask.Task;
+                        bool isInitializationSuccessful = await _webViewInitializationSource.Task;
 
                         // A failed init leaves no pending HTML, so this response is never shown in
                         // the formatted view.

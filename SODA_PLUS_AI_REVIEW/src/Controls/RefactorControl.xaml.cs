@@ -32,7 +32,7 @@ namespace SODA_PLUS_AI_REVIEW.Controls
         private bool _showOnlyChanges;
         private RefactorStage _stage = RefactorStage.Idle;
         private bool _hasPlan;
-        private List<Suggestion> _executed = new List<Suggestion>();
+        private List<Suggestion> _executedSuggestions = new List<Suggestion>();
 
         /// <summary>
         /// Plan Selected moves Idle to Planned, and Execute Plan moves Planned to Executed. Apply
@@ -162,22 +162,22 @@ Constraints:
             }
 
             // Simulate refactoring
-            var mergedDiff = new StringBuilder();
-            mergedDiff.AppendLine("=== REFACTORED CODE (SIMULATED) ===");
-            mergedDiff.AppendLine();
-            mergedDiff.AppendLine(_originalCode);
-            mergedDiff.AppendLine();
-            mergedDiff.AppendLine("-- Changes Applied:");
+            var refactored = new StringBuilder();
+            refactored.AppendLine("=== REFACTORED CODE (SIMULATED) ===");
+            refactored.AppendLine();
+            refactored.AppendLine(_originalCode);
+            refactored.AppendLine();
+            refactored.AppendLine("-- Changes Applied:");
             
             foreach (var suggestion in selected)
             {
-                mergedDiff.AppendLine($"--   • {suggestion.Description}");
+                refactored.AppendLine($"--   • {suggestion.Description}");
             }
 
-            _refactoredCode = mergedDiff.ToString();
+            _refactoredCode = refactored.ToString();
             ShowDiff(_originalCode, _refactoredCode);
             _stage = RefactorStage.Executed;
-            _executed = selected;
+            _executedSuggestions = selected;
 
             StatusChanged?.Invoke(this, $"Executed plan for {selected.Count} suggestions - Review diff");
         }
@@ -197,18 +197,18 @@ Constraints:
             PlanTextBox.Text = $"=== DIRECT APPLICATION ===\n\nApplying:\n{suggestion.Description}\n\nRationale:\n{suggestion.Rationale}";
 
             // Simulate single refactoring
-            var diff = new StringBuilder();
-            diff.AppendLine("=== REFACTORED CODE (SIMULATED) ===");
-            diff.AppendLine();
-            diff.AppendLine(_originalCode);
-            diff.AppendLine();
-            diff.AppendLine($"-- Applied: {suggestion.Description}");
+            var refactored = new StringBuilder();
+            refactored.AppendLine("=== REFACTORED CODE (SIMULATED) ===");
+            refactored.AppendLine();
+            refactored.AppendLine(_originalCode);
+            refactored.AppendLine();
+            refactored.AppendLine($"-- Applied: {suggestion.Description}");
             
-            _refactoredCode = diff.ToString();
+            _refactoredCode = refactored.ToString();
             ShowDiff(_originalCode, _refactoredCode);
             // Going straight to Executed lets Accept Refactor work without any plan.
             _stage = RefactorStage.Executed;
-            _executed = selected;
+            _executedSuggestions = selected;
             _hasPlan = false;
 
             StatusChanged?.Invoke(this, $"Applied suggestion: {suggestion.Description}");
@@ -281,7 +281,7 @@ Constraints:
             }
 
             // Mark the selected suggestions that the last run covered as applied
-            var selected = _executed.Where(s => s.Selected && !s.Applied && !s.Conflict).ToList();
+            var selected = _executedSuggestions.Where(s => s.Selected && !s.Applied && !s.Conflict).ToList();
             foreach (var suggestion in selected)
             {
                 suggestion.Applied = true;

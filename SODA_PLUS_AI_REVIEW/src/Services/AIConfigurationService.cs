@@ -56,7 +56,7 @@ namespace SODA_PLUS_AI_REVIEW.Services
             // Zero is a valid setting; only an absent or negative value counts as missing.
             if (!temperature.HasValue || temperature.Value < 0)
                 throw new InvalidOperationException("Temperature setting not found in user session.\n\nPlease login again to refresh your session configuration.");
-            return (double)temperature.Value;
+            return temperature.Value;
         }
 
         public int GetMaxTokens()

@@ -31,7 +31,7 @@ namespace SODA_PLUS_AI_REVIEW.Services
         --number-color: #b5cea8;
     }
 
-    /* Phase 3: Light Theme */
+    /* Light Theme */
     [data-theme='light'] {
         --bg-color: #ffffff;
         --text-color: #1f1f1f;
@@ -320,7 +320,7 @@ namespace SODA_PLUS_AI_REVIEW.Services
         background: #555;
     }
 
-    /* Phase 3: Search highlights */
+    /* Search highlights */
     mark.search-highlight {
         background-color: rgba(255, 215, 0, 0.6);
         color: #1e1e1e;
@@ -333,7 +333,7 @@ namespace SODA_PLUS_AI_REVIEW.Services
         font-weight: bold;
     }
 
-    /* Phase 3: Theme toggle button */
+    /* Theme toggle button */
     #theme-toggle {
         position: fixed;
         top: 10px;
@@ -358,7 +358,7 @@ namespace SODA_PLUS_AI_REVIEW.Services
         background-color: #4a83bb;
     }
 
-    /* Phase 3: Search bar */
+    /* Search bar */
     #search-bar {
         margin: 1.5em 0;
         padding: 15px;
@@ -389,7 +389,7 @@ namespace SODA_PLUS_AI_REVIEW.Services
         font-size: 0.9em;
     }
 
-    /* Phase 3: Table of Contents */
+    /* Table of Contents */
     #toc-container {
         margin: 1.5em 0;
         padding: 15px;
@@ -480,7 +480,7 @@ namespace SODA_PLUS_AI_REVIEW.Services
         }
     }
 
-    // ===== PHASE 3: THEME TOGGLE =====
+    // ===== THEME TOGGLE =====
     function toggleTheme() {
         const html = document.documentElement;
         const currentTheme = html.getAttribute('data-theme') || 'dark';
@@ -501,7 +501,7 @@ namespace SODA_PLUS_AI_REVIEW.Services
         }
     }
 
-    // ===== PHASE 3: SEARCH FUNCTIONALITY =====
+    // ===== SEARCH FUNCTIONALITY =====
     let searchIndex = 0;
     let searchResults = [];
 
@@ -627,7 +627,7 @@ namespace SODA_PLUS_AI_REVIEW.Services
         searchResults[searchIndex].scrollIntoView({ behavior: 'smooth', block: 'center' });
     }
 
-    // ===== PHASE 3: TABLE OF CONTENTS =====
+    // ===== TABLE OF CONTENTS =====
     function generateTableOfContents() {
         const toc = document.getElementById('toc-list');
         if (!toc) return;
@@ -932,8 +932,7 @@ namespace SODA_PLUS_AI_REVIEW.Services
                 if (inCodeBlock)
                 {
                     // Encode code content
-                    var highlightedLine = HttpUtility.HtmlEncode(line);
-                    sb.AppendLine(highlightedLine);
+                    sb.AppendLine(HttpUtility.HtmlEncode(line));
                     continue;
                 }
 

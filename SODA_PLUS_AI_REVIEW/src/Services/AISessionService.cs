@@ -74,7 +74,7 @@ namespace SODA_PLUS_AI_REVIEW.Services
             }
             catch (Exception ex)
             {
-                var errorResponse = new AIResponse
+                return new AIResponse
                 {
                     Content = $"Error analyzing {request.ObjectName}: {ex.Message}",
                     PromptType = request.PromptType,
@@ -82,8 +82,6 @@ namespace SODA_PLUS_AI_REVIEW.Services
                     ErrorMessage = ex.Message,
                     Timestamp = DateTime.Now
                 };
-
-                return errorResponse;
             }
         }
 
@@ -168,13 +166,11 @@ namespace SODA_PLUS_AI_REVIEW.Services
                     ("user", prompt)
                 };
 
-                var response = await ApiService.SendMessageAsync(
+                return await ApiService.SendMessageAsync(
                     configService.GetApiKey(),
                     configService.GetApiEndpoint(),
                     messages
                 );
-
-                return response;
             }
             catch (Exception ex)
             {
@@ -206,8 +202,7 @@ namespace SODA_PLUS_AI_REVIEW.Services
 
             try
             {
-                var response = await grokService.SendMessageAsync(prompt, configService.GetApiKey(), configService.GetApiEndpoint());
-                return response;
+                return await grokService.SendMessageAsync(prompt, configService.GetApiKey(), configService.GetApiEndpoint());
             }
             catch (Exception ex)
             {

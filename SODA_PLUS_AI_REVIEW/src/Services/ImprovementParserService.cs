@@ -33,12 +33,12 @@ namespace SODA_PLUS_AI_REVIEW.Services
                     return improvements;
                 }
 
-                // Fallback to legacy parsing
-                var legacyResult = ParseAsFallback(aiResponse);
+                // Fallback parsing
+                var fallbackResult = ParseAsFallback(aiResponse);
                 // ParseAsFallback always builds a group, so a response with no recognised
                 // structure still yields exactly one group holding the whole text.
-                if (legacyResult != null)
-                    improvements.Add(legacyResult);
+                if (fallbackResult != null)
+                    improvements.Add(fallbackResult);
             }
             catch (Exception ex)
             {
@@ -249,7 +249,7 @@ namespace SODA_PLUS_AI_REVIEW.Services
             var matches = Regex.Matches(response, sectionPattern, RegexOptions.Multiline | RegexOptions.Singleline);
 
             // Sections are numbered by our own counter
-            int impCount = 1;
+            int sectionNumber = 1;
 
             foreach (Match match in matches)
             {
@@ -263,7 +263,7 @@ namespace SODA_PLUS_AI_REVIEW.Services
                 // Check if this section is actually an improvement area
                 if (IsActionableSection(fullHeader))
                 {
-                    var section = ParseComplexSectionContent(impCount.ToString(), fullHeader, content);
+                    var section = ParseComplexSectionContent(sectionNumber.ToString(), fullHeader, content);
                     
                     // Only sections that produced sub-items are kept, and the counter only
                     // advances for kept sections, so numbering stays consecutive (1, 2, 3) even
@@ -271,7 +271,7 @@ namespace SODA_PLUS_AI_REVIEW.Services
                     if (section != null && section.SubItems.Any())
                     {
                         improvements.Add(section);
-                        impCount++;
+                        sectionNumber++;
                     }
                 }
             }
