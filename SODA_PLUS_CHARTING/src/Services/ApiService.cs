@@ -21,12 +21,12 @@ public static class ApiService
             // Set timeout on HttpClient level for better control
             client.Timeout = TimeSpan.FromSeconds(timeoutSeconds > 0 ? timeoutSeconds : 600);
 
-            var messageList = messages.Select(m => new { role = m.role, content = m.content }).ToList<object>();
+            var messageList = messages.Select(m => new { role = m.role, content = m.content }).ToArray();
             
             var requestBody = new
             {
                 model = model,
-                messages = messageList.ToArray(),
+                messages = messageList,
                 temperature = temperature
             };
 

@@ -90,8 +90,7 @@ public static class GrokKeyProvider
             throw new InvalidOperationException(errorMessage);
         }
         
-        // Explicit cast keeps the return type double whatever numeric type the session stores.
-        return (double)temperature.Value;
+        return temperature.Value;
     }
 
     /// <summary>

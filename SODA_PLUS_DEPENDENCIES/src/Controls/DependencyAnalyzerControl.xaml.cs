@@ -402,11 +402,10 @@ namespace SODA_PLUS_DEPENDENCIES.Controls
         // Get analysis parameters for charting
         public (object? Dependencies, int MaxDepth) GetChartingParameters()
         {
-            var dependencyData = GetDependencyDataForCharting();
-            return (dependencyData, _maxDepth);
+            return (GetDependencyDataForCharting(), _maxDepth);
         }
 
-        // SAFE helper method to convert DependencyNode to object for charting
+        // Helper method to convert DependencyNode to object for charting
         private object ConvertToDependencyObject(DependencyNode node)
         {
             return new
@@ -483,15 +482,15 @@ namespace SODA_PLUS_DEPENDENCIES.Controls
             if (treeView == null) return;
 
             var mousePosition = e.GetPosition(treeView);
-            var hitResult = GetTreeViewItemUnderMouse(treeView, mousePosition);
+            var clickedItem = GetTreeViewItemUnderMouse(treeView, mousePosition);
             
-            if (hitResult != null)
+            if (clickedItem != null)
             {
-                var dependencyNode = hitResult.DataContext as DependencyNode;
+                var dependencyNode = clickedItem.DataContext as DependencyNode;
                 if (dependencyNode != null)
                 {
                     // Select the item that was right-clicked
-                    hitResult.IsSelected = true;
+                    clickedItem.IsSelected = true;
                     
                     // Create context menu for this dependency
                     var contextMenu = CreateDependencyContextMenu(dependencyNode);
@@ -500,7 +499,7 @@ namespace SODA_PLUS_DEPENDENCIES.Controls
                     // nothing is opened.
                     if (contextMenu.Items.Count > 0)
                     {
-                        contextMenu.PlacementTarget = hitResult;
+                        contextMenu.PlacementTarget = clickedItem;
                         contextMenu.Placement = System.Windows.Controls.Primitives.PlacementMode.MousePoint;
                         contextMenu.IsOpen = true;
                     }
@@ -774,7 +773,7 @@ namespace SODA_PLUS_DEPENDENCIES.Controls
                     TryLoadCustomSqlHighlighting();
                 }
                 
-                // CRITICAL: Force white background with black text
+                // Force white background with black text
                 ForceAvalonEditBlackOnWhite();
             }
             catch (Exception)
