@@ -424,7 +424,7 @@ namespace SODA_PLUS_MAIN.Services
             return new JsonObject();
         }
 
-        private static async Task SaveJsonAsync(string path, JsonObject obj)
+        private static async Task SaveJsonAsync(string path, JsonObject root)
         {
             // Ensure folder exists for the user-writable path.
             string? dir = Path.GetDirectoryName(path);
@@ -434,7 +434,7 @@ namespace SODA_PLUS_MAIN.Services
             string tmp = path + ".tmp";
             // The full content is written to the .tmp file before the target is touched. If
             // serialization or writing throws, the existing settings file is left unchanged.
-            await File.WriteAllTextAsync(tmp, obj.ToJsonString(JsonWriteOptions)).ConfigureAwait(false);
+            await File.WriteAllTextAsync(tmp, root.ToJsonString(JsonWriteOptions)).ConfigureAwait(false);
             if (File.Exists(path)) File.Delete(path);
             File.Move(tmp, path);
         }

@@ -113,7 +113,7 @@ namespace SODA_PLUS_MAIN.Services
         /// <summary>
         /// Get charting parameters from analyzer
         /// </summary>
-        public static (object? object_info, int max_depth) GetChartingParametersFromAnalyzer(DependencyAnalyzerControl analyzer)
+        public static (object? Dependencies, int MaxDepth) GetChartingParametersFromAnalyzer(DependencyAnalyzerControl analyzer)
         {
             // A depth of 0 paired with a null object signals that no charting parameters exist.
             if (analyzer == null || !analyzer.HasData)

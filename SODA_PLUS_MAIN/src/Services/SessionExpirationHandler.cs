@@ -39,7 +39,7 @@ public class SessionExpirationHandler
         UserSessionService.DeleteSession();
 
         // Show login dialog
-        var loginDialog = await Application.Current.Dispatcher.InvokeAsync(() =>
+        var loginResult = await Application.Current.Dispatcher.InvokeAsync(() =>
         {
             var apiClient = _serviceProvider.GetRequiredService<ISodaPlusApiClient>();
             // The dialog is created and shown through the dispatcher because WPF windows must live
@@ -53,7 +53,7 @@ public class SessionExpirationHandler
         });
 
         // ShowDialog returns bool?, so both false and null count as a failed login.
-        if (loginDialog == true)
+        if (loginResult == true)
         {
             MessageBox.Show(
                 "Your session expired. You have been logged in again.",

@@ -21,13 +21,13 @@ public partial class AddServerDialogEnhanced : Window
     public AddServerDialogEnhanced()
     {
         InitializeComponent();
-        LoadRecentServers();
+        LoadCommonServers();
         ServerNameComboBox.AddHandler(TextBoxBase.TextChangedEvent, new TextChangedEventHandler((s, e) => _testConnectionPassed = false));
         UsernameTextBox.TextChanged += (s, e) => _testConnectionPassed = false;
         PasswordBox.PasswordChanged += (s, e) => _testConnectionPassed = false;
     }
 
-    private void LoadRecentServers()
+    private void LoadCommonServers()
     {
         // Add common SQL Server instances
         ServerNameComboBox.Items.Add("localhost");

@@ -143,16 +143,16 @@ namespace SODA_PLUS_MAIN.Views
                 foreach (System.Text.RegularExpressions.Match match in matches)
                 {
                     string imageTag = match.Value;
-                    string srcMatch = System.Text.RegularExpressions.Regex.Match(imageTag, @"src=""([^""]+)""").Groups[1].Value;
+                    string src = System.Text.RegularExpressions.Regex.Match(imageTag, @"src=""([^""]+)""").Groups[1].Value;
                     
                     // Only sources under Resources/Screenshots/ are inlined. Any other src, such
                     // as an absolute URL, is left as written, and a missing file keeps its
                     // original relative path.
-                    if (srcMatch.StartsWith("Resources/Screenshots/"))
+                    if (src.StartsWith("Resources/Screenshots/"))
                     {
                         // The prefix is removed to get a path relative to screenshotsDir. Nested
                         // folders below Screenshots are kept in the path that Path.Combine builds.
-                        string filename = srcMatch.Replace("Resources/Screenshots/", "");
+                        string filename = src.Replace("Resources/Screenshots/", "");
                         string imagePath = Path.Combine(screenshotsDir, filename);
                         
                         if (File.Exists(imagePath))
@@ -175,7 +175,7 @@ namespace SODA_PLUS_MAIN.Views
                             // The data URI replaces only the src value inside this tag. Then every
                             // identical tag anywhere in the document is replaced, so a screenshot
                             // referenced twice with the same markup is inlined in one pass.
-                            string updatedTag = imageTag.Replace(srcMatch, dataUri);
+                            string updatedTag = imageTag.Replace(src, dataUri);
                             html = html.Replace(imageTag, updatedTag);
                         }
                     }

@@ -4,7 +4,7 @@ using SODA_PLUS_MAIN.Models;
 namespace SODA_PLUS_MAIN.Views;
 
 /// <summary>
-/// Display item for environment in the management dialog
+/// Display item for environment in the selection dialog
 /// </summary>
 public class EnvironmentDisplayItem
 {
